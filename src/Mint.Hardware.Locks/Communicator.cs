@@ -1,0 +1,37 @@
+using Mint.Hardware.Devices.Entities;
+using Mint.Hardware.Locks.FreshBox;
+using Mint.Hardware.Locks.Implementations;
+using Mint.Hardware.Locks.VendingBox;
+using Mint.Hardware.Modbus.SerialBus;
+
+namespace Mint.Hardware.Locks;
+
+public static class Communicator
+{
+    public static ILocksCommunicator GetLocksCommunicator(string portName, int slaveId, int deviceType)
+    {
+        switch(deviceType)
+        {
+            case 1:
+                return new LocksCommunicator(portName, 115200, (byte)slaveId);
+            case 2:
+                return new LocksCommunicatorV2(portName, 115200, (byte)slaveId);
+            case 11:
+                return new FreshBoxLocksCommunicator(portName, 115200, (byte)slaveId);
+            case 101:
+                return new LocksCommunicatorV2(portName, 115200, (byte)slaveId);
+            case 111:
+                return new FreshBoxLocksCommunicatorV2(portName, 115200, (byte)slaveId);
+            case 0xDEAD:
+                SerialStreamFactory streamsFactory = new(portName);
+                return new VendingLocksCommunicator(portName, 115200, (byte)slaveId);
+            default:
+                throw new Exception($"Unsupported firmware version");
+        }
+    }
+
+    public static ILocksCommunicator GetLocksCommunicator(string portName, int slaveId, DeviceType deviceType)
+        => GetLocksCommunicator(portName, slaveId, (int) deviceType);
+
+    public static Settings Settings { get; } = new();
+}
