@@ -1,0 +1,6 @@
+namespace Mint.Hardware.Devices.Entities;
+
+public class InfoModel
+{
+    public int Type { get; set; }
+}
