@@ -88,7 +88,7 @@ public sealed class StatusListener
             if (_loopThread is not null)
                 return;
 
-            _loopThread = new Thread(ThreadLoop);
+            _loopThread = new Thread(ThreadLoop) { IsBackground = true };
             _loopThread.Start();
         }
         catch (Exception e)

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using Mint.Hardware.Devices.Entities;
 using Stubs;
 
@@ -21,6 +22,9 @@ public class ListenerTests
         try
         {
             Assert.True(SpinWait.SpinUntil(() => answers == 1, 5000));
+            // The polling thread doesn't keep the process alive when it ends without StopListener
+            var loopThread = (Thread)typeof(StatusListener).GetField("_loopThread", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(_listener)!;
+            Assert.True(loopThread.IsBackground);
             var locks = Communicator.GetLocksCommunicator(board.PortName, 20, DeviceType.MintBoxv2);
             Assert.True(locks.OpenLock(4));
             Assert.True(SpinWait.SpinUntil(() => changes.Contains((4, true)), 5000));
