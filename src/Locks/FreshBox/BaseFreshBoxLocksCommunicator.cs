@@ -74,9 +74,9 @@ internal abstract class BaseFreshBoxLocksCommunicator : BaseLocksCommunicator, I
         {
             infos.Add(new()
             {
-                Temperature = ConvertTemperature(registers[i * 10])!.Value,
-                DesireTemperature = ConvertTemperature(registers[i * 10 + 4])!.Value,
-                Deviation = ConvertTemperature(registers[i * 10 + 5])!.Value
+                Temperature = ConvertTemperature(registers[i * FreshBoxRegisterAddressSize + FreshBoxTemperatureRegisterAddressOffset])!.Value,
+                DesireTemperature = ConvertTemperature(registers[i * FreshBoxRegisterAddressSize + FreshBoxDesiredTemperatureRegisterAddressOffset])!.Value,
+                Deviation = ConvertTemperature(registers[i * FreshBoxRegisterAddressSize + FreshBoxDeviationRegisterAddressOffset])!.Value
             });
         }
         
