@@ -13,18 +13,18 @@ public static class Communicator
         switch(deviceType)
         {
             case 1:
-                return new LocksCommunicator(portName, 115200, (byte)slaveId);
+                return new LocksCommunicator(portName, 115200, slaveId);
             case 2:
-                return new LocksCommunicatorV2(portName, 115200, (byte)slaveId);
+                return new LocksCommunicatorV2(portName, 115200, slaveId);
             case 11:
-                return new FreshBoxLocksCommunicator(portName, 115200, (byte)slaveId);
+                return new FreshBoxLocksCommunicator(portName, 115200, slaveId);
             case 101:
-                return new LocksCommunicatorV2(portName, 115200, (byte)slaveId);
+                return new LocksCommunicatorV2(portName, 115200, slaveId);
             case 111:
-                return new FreshBoxLocksCommunicatorV2(portName, 115200, (byte)slaveId);
+                return new FreshBoxLocksCommunicatorV2(portName, 115200, slaveId);
             case 0xDEAD:
                 SerialStreamFactory streamsFactory = new(portName);
-                return new VendingLocksCommunicator(portName, 115200, (byte)slaveId);
+                return new VendingLocksCommunicator(portName, 115200, slaveId);
             default:
                 throw new Exception($"Unsupported firmware version");
         }

@@ -160,7 +160,7 @@ public sealed class StatusListener
     {
         try
         {
-            ILocksCommunicator communicator = Communicator.GetLocksCommunicator(controller.ComPort, (byte)controller.SlaveId, controller.DeviceType);
+            ILocksCommunicator communicator = Communicator.GetLocksCommunicator(controller.ComPort, controller.SlaveId, controller.DeviceType);
             var locksStatuses = communicator.GetLocksStatuses();
             if (locksStatuses is null)
             {

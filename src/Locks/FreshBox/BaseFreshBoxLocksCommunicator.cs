@@ -89,7 +89,7 @@ internal abstract class BaseFreshBoxLocksCommunicator : BaseLocksCommunicator, I
     {
         try
         {
-            float convTemperature = Convert.ToInt32((short)data);
+            float convTemperature = (short)data;
             return convTemperature / 10;
         }
         catch (Exception exception)

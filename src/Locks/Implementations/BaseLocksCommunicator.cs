@@ -68,7 +68,7 @@ internal abstract class BaseLocksCommunicator : BasicModbusCoreCommunicator, ILo
     public bool OpenLock(int lockNumber, int delay)
     {
         delay = Math.Max(0, Math.Min(delay, 15));
-        delay = (ushort)(delay << 12);
+        delay = delay << 12;
         
         return Write(SlaveId, OpenLockRegisterAddress, (ushort)(delay + LockNumberToBitMask(lockNumber)));
     }
