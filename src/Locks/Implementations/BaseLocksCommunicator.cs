@@ -55,11 +55,11 @@ internal abstract class BaseLocksCommunicator : BasicModbusCoreCommunicator, ILo
             return null;
         
         List<bool> status = new();
-        var i = 1;
+        var bitMask = 1;
         for (byte j = 0; j < 16; j++)
         {
-            status.Add((registers[0] & i) == 0);
-            i = i << 1;
+            status.Add((registers[0] & bitMask) == 0);
+            bitMask = bitMask << 1;
         }
 
         return status;

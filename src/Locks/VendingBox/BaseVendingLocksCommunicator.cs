@@ -78,19 +78,18 @@ public abstract class BaseVendingLocksCommunicator : BasicModbusCoreCommunicator
     public bool IsLockOpened(int lockNumber)
     {
         var status = GetLockStatus(lockNumber);
-        var isOpen = status  == VendingLockStatus.Opened || status == VendingLockStatus.NotWorking;
-        return isOpen;
+        return status == VendingLockStatus.Opened || status == VendingLockStatus.NotWorking;
     }
 
     public bool CloseLock(int lockNumber) => Write(SlaveId, GetLockRegisterAddress(lockNumber), 0);
 
     public VendingLockStatus GetLockStatus(int lockNumber)
     {
-        var status = Read(SlaveId, GetLockRegisterAddress(lockNumber), 1);
-        if (status == null)
+        var registers = Read(SlaveId, GetLockRegisterAddress(lockNumber), 1);
+        if (registers == null)
             return VendingLockStatus.NotWorking;
 
-        return (VendingLockStatus)(short)status[0];
+        return (VendingLockStatus)(short)registers[0];
     }
 
     public void WriteSlaveId(int newSlaveId) => throw new NotSupportedException();
