@@ -26,7 +26,7 @@ public static class Communicator
                 SerialStreamFactory streamsFactory = new(portName);
                 return new VendingLocksCommunicator(portName, 115200, slaveId);
             default:
-                throw new Exception($"Unsupported firmware version");
+                throw new Exception("Unsupported firmware version");
         }
     }
 
