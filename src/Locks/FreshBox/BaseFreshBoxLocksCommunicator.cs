@@ -31,8 +31,7 @@ internal abstract class BaseFreshBoxLocksCommunicator : BaseLocksCommunicator, I
 
     public bool SetDesiredTemperatureAndDeviation(int boxNumber, float temperature, float deviation)
     {
-        var isWriteDesiredTemperature = SetDesiredTemperature(boxNumber, temperature);
-        if (!isWriteDesiredTemperature)
+        if (!SetDesiredTemperature(boxNumber, temperature))
             return false;
 
         return SetTemperatureDeviation(boxNumber, deviation);

@@ -30,7 +30,7 @@ public abstract class BaseVendingLocksCommunicator : BasicModbusCoreCommunicator
         
         List<bool> status = new();
         foreach (var register in registers)
-            status.Add((short)register == 0);
+            status.Add(register == 0);
 
         return status;
     }
