@@ -12,15 +12,15 @@ public static class Communicator
     {
         switch(deviceType)
         {
-            case 1:
+            case (int) DeviceType.MintBox:
                 return new LocksCommunicator(portName, 115200, slaveId);
-            case 2:
+            case (int) DeviceType.MintBoxv2:
                 return new LocksCommunicatorV2(portName, 115200, slaveId);
-            case 11:
+            case (int) DeviceType.FreshBox:
                 return new FreshBoxLocksCommunicator(portName, 115200, slaveId);
-            case 101:
+            case (int) DeviceType.MintBox3:
                 return new LocksCommunicatorV2(portName, 115200, slaveId);
-            case 111:
+            case (int) DeviceType.FreshBoxSorokin:
                 return new FreshBoxLocksCommunicatorV2(portName, 115200, slaveId);
             case 0xDEAD:
                 SerialStreamFactory streamsFactory = new(portName);
